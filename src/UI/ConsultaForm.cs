@@ -55,6 +55,7 @@ namespace SuperSpia.UI
 
         public ConsultaForm(ArchivioService servizio)
         {
+            InitializeComponent();
             _servizio = servizio;
             Font = new Font("Segoe UI", 9F);
             Text = "Consultazione archivio estrazioni";

@@ -9,6 +9,7 @@ namespace SuperSpia.UI
         private System.Windows.Forms.ToolStripMenuItem menuArchivio;
         private System.Windows.Forms.ToolStripMenuItem voceConsulta;
         private System.Windows.Forms.ToolStripMenuItem voceAggiorna;
+        private System.Windows.Forms.ToolStripMenuItem voceEsci;
         private System.Windows.Forms.ToolStripMenuItem menuStatistica;
         private System.Windows.Forms.ToolStripMenuItem voceSpia;
         private System.Windows.Forms.ToolStripMenuItem voceSpiaOttimale;
@@ -40,6 +41,7 @@ namespace SuperSpia.UI
             this.menuArchivio = new System.Windows.Forms.ToolStripMenuItem();
             this.voceConsulta = new System.Windows.Forms.ToolStripMenuItem();
             this.voceAggiorna = new System.Windows.Forms.ToolStripMenuItem();
+            this.voceEsci = new System.Windows.Forms.ToolStripMenuItem();
             this.menuStatistica = new System.Windows.Forms.ToolStripMenuItem();
             this.voceSpia = new System.Windows.Forms.ToolStripMenuItem();
             this.voceSpiaOttimale = new System.Windows.Forms.ToolStripMenuItem();
@@ -83,7 +85,8 @@ namespace SuperSpia.UI
             // 
             this.menuArchivio.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.voceConsulta,
-            this.voceAggiorna});
+            this.voceAggiorna,
+            this.voceEsci});
             this.menuArchivio.Name = "menuArchivio";
             this.menuArchivio.Size = new System.Drawing.Size(63, 20);
             this.menuArchivio.Text = "&Archivio";
@@ -101,6 +104,13 @@ namespace SuperSpia.UI
             this.voceAggiorna.Size = new System.Drawing.Size(130, 22);
             this.voceAggiorna.Text = "&Aggiorna";
             this.voceAggiorna.Click += new System.EventHandler(this.VoceAggiorna_Click);
+            // 
+            // voceEsci
+            // 
+            this.voceEsci.Name = "voceEsci";
+            this.voceEsci.Size = new System.Drawing.Size(130, 22);
+            this.voceEsci.Text = "&Esci";
+            this.voceEsci.Click += new System.EventHandler(this.VoceEsci_Click);
             // 
             // menuStatistica
             // 

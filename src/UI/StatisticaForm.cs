@@ -229,6 +229,7 @@ namespace SuperSpia.UI
 
         public StatisticaForm(ArchivioService servizio)
         {
+            InitializeComponent();
             _servizio = servizio;
             Font = new Font("Segoe UI", 9F);
             Text = "Statistica e previsione - numeri spia";
