@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using SuperSpia.Data;
@@ -11,11 +13,14 @@ using Xunit;
 namespace SuperSpia.Tests
 {
     /// <summary>
-    /// The update downloads from the constant URL of ArchivioService; the machine's http_proxy
-    /// setting (README's test command) sends that request to the local server these tests start.
+    /// The update downloads from the constant HTTPS URL of ArchivioService; the machine's
+    /// https_proxy setting (README's test command) tunnels that request to the local server these
+    /// tests start, which answers with a test certificate for the update host.
     /// </summary>
     public class AggiornamentoTests
     {
+        private static readonly X509Certificate2 Certificato = Fidato();
+
         [Fact]
         public async Task Aggiorna_ZipScaricato_SostituisceLArchivio()
         {
@@ -27,7 +32,7 @@ namespace SuperSpia.Tests
             var richiesta = Servi(Zip("dati/storico.txt", nuovo));
             int estrazioni = await servizio.AggiornaAsync();
 
-            Assert.StartsWith("GET http://www.archivio-lotto.example/updates/storico.zip", await richiesta);
+            Assert.Equal("CONNECT www.archivio-lotto.example:443 HTTP/1.1 | GET /updates/storico.zip HTTP/1.1", await richiesta);
             Assert.Equal(7, estrazioni);
             Assert.Equal((7, 1), (servizio.Archivio.Count, servizio.RigheIgnorate));
             Assert.Equal(nuovo, File.ReadAllText(servizio.PercorsoFile));
@@ -63,11 +68,31 @@ namespace SuperSpia.Tests
             return memoria.ToArray();
         }
 
-        /// <summary>Answers one request on the http_proxy port with the body; returns the request line.</summary>
+        /// <summary>
+        /// Trusts the test certificate for this user, in Mono's folder of trusted roots (named by
+        /// the OpenSSL hash of its subject); the README's test command points it at a fresh folder.
+        /// </summary>
+        private static X509Certificate2 Fidato()
+        {
+            using var risorsa = typeof(AggiornamentoTests).Assembly.GetManifestResourceStream("archivio-lotto.pfx");
+            var dati = new MemoryStream();
+            risorsa.CopyTo(dati);
+            var certificato = new X509Certificate2(dati.ToArray(), "");
+            var fidati = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            Directory.CreateDirectory(fidati);
+            File.WriteAllText(Path.Combine(fidati, "2fe21538.0"), "-----BEGIN CERTIFICATE-----\n"
+                + Convert.ToBase64String(certificato.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            return certificato;
+        }
+
+        /// <summary>
+        /// Answers one tunnelled request on the https_proxy port with the body; returns the proxy's
+        /// request line and the one received inside the TLS tunnel.
+        /// </summary>
         private static async Task<string> Servi(byte[] corpo)
         {
-            var proxy = Environment.GetEnvironmentVariable("http_proxy")
-                ?? throw new InvalidOperationException("http_proxy non impostato: vedere il README.");
+            var proxy = Environment.GetEnvironmentVariable("https_proxy")
+                ?? throw new InvalidOperationException("https_proxy non impostato: vedere il README.");
             var ascolto = new TcpListener(IPAddress.Loopback, new Uri(proxy).Port);
             ascolto.Start();
             try
@@ -77,11 +102,18 @@ namespace SuperSpia.Tests
                 var lettore = new StreamReader(flusso, Encoding.ASCII);
                 var primaRiga = await lettore.ReadLineAsync();
                 while (!string.IsNullOrEmpty(await lettore.ReadLineAsync())) { }
+                var tunnel = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                await flusso.WriteAsync(tunnel, 0, tunnel.Length);
+                using var tls = new SslStream(flusso);
+                await tls.AuthenticateAsServerAsync(Certificato);
+                var interno = new StreamReader(tls, Encoding.ASCII);
+                var rigaInterna = await interno.ReadLineAsync();
+                while (!string.IsNullOrEmpty(await interno.ReadLineAsync())) { }
                 var intestazione = Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 200 OK\r\nContent-Length: {corpo.Length}\r\nConnection: close\r\n\r\n");
-                await flusso.WriteAsync(intestazione, 0, intestazione.Length);
-                await flusso.WriteAsync(corpo, 0, corpo.Length);
-                return primaRiga;
+                await tls.WriteAsync(intestazione, 0, intestazione.Length);
+                await tls.WriteAsync(corpo, 0, corpo.Length);
+                return primaRiga + " | " + rigaInterna;
             }
             finally
             {

@@ -23,7 +23,7 @@ namespace SuperSpia.Data;
 /// </summary>
 public sealed class ArchivioService
 {
-    public const string UrlAggiornamento = "http://www.archivio-lotto.example/updates/storico.zip";
+    public const string UrlAggiornamento = "https://www.archivio-lotto.example/updates/storico.zip";
     public const string NomeFile         = "storico.txt";
 
     /// <summary>

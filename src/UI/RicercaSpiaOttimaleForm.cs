@@ -650,8 +650,9 @@ public sealed class RicercaSpiaOttimaleForm : Form
         finally
         {
             _btnCalcola.Enabled = true;
-            // Based on the grid still showing the previous ranking; MostraClassifica sets it again
-            // once the new rows are shown.
+            // Based on the grids still showing the previous ranking and forecast; MostraClassifica
+            // sets them again once the new rows are shown.
+            _btnEsportaPdf.Enabled = _gridPrevisioni.Rows.Count > 0;
             _btnEsportaClassifica.Enabled = _gridClassifica.Rows.Count > 0;
         }
 
