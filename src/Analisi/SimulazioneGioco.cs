@@ -27,11 +27,11 @@ public static class SimulazioneGioco
     public static EsitoGioco? Simula(IReadOnlyList<Estrazione> lista, PrevisioneSpia previsione, Puntate puntate)
     {
         if (!previsione.Valida) return null;
-        var A = previsione.Numeri.Count;
+        var quantiNumeri = previsione.Numeri.Count;
         // Ambo needs two forecast numbers and terno needs three, so those stakes are zeroed and
         // left out of the spend when the forecast is shorter.
-        decimal pAmb = puntate.Ambata, pAmo = A >= 2 ? puntate.Ambo : 0, pTer = A >= 3 ? puntate.Terno : 0;
-        var puntataTotale = pAmb + pAmo + pTer;
+        decimal puntataAmbata = puntate.Ambata, puntataAmbo = quantiNumeri >= 2 ? puntate.Ambo : 0, puntataTerno = quantiNumeri >= 3 ? puntate.Terno : 0;
+        var puntataTotale = puntataAmbata + puntataAmbo + puntataTerno;
         if (puntataTotale <= 0) return null;
         var nRuote = previsione.RuoteGioco.Count;
         // With colpo starting at 1, lista[primo + colpo] reads the draws after position primo, the
@@ -50,11 +50,11 @@ public static class SimulazioneGioco
                 if (esito == 0) continue;
                 // Example: 2 numbers, ambata stake 1 on one wheel, one number drawn gives 1 / 1 ×
                 // 11.23 / 2 × 1 = 5.615.
-                incasso += pAmb / nRuote * QuotaAmbata / A * esito;
+                incasso += puntataAmbata / nRuote * QuotaAmbata / quantiNumeri * esito;
                 // Example: 3 numbers, ambo stake 1 on one wheel, 2 drawn gives 250 / 3 × 1 ≈
                 // 83.33; all 3 drawn gives 250 / 3 × 3 = 250.
-                if (esito >= 2 && pAmo > 0) incasso += pAmo / nRuote * QuotaAmbo / Combinazioni(A, 2) * Combinazioni(esito, 2);
-                if (esito >= 3 && pTer > 0) incasso += pTer / nRuote * QuotaTerno / Combinazioni(A, 3) * Combinazioni(esito, 3);
+                if (esito >= 2 && puntataAmbo > 0) incasso += puntataAmbo / nRuote * QuotaAmbo / Combinazioni(quantiNumeri, 2) * Combinazioni(esito, 2);
+                if (esito >= 3 && puntataTerno > 0) incasso += puntataTerno / nRuote * QuotaTerno / Combinazioni(quantiNumeri, 3) * Combinazioni(esito, 3);
             }
             if (incasso > 0)
             {

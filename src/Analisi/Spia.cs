@@ -328,17 +328,17 @@ namespace SuperSpia.Analisi
 
 			// Sorts by most sortite, then by most events containing the number, then by lowest
 			// number.
-			var n = statistiche.Where(s => s != null).Select(s => s)
+			var ordinate = statistiche.Where(s => s != null).Select(s => s)
 				   .OrderByDescending(s => s.Sortite.Count).ThenByDescending(s => s.CasiPositivi).ThenBy(s => s.Numero)
 				   .ToList();
 
 			// La classifica si ferma ai QuantiNumeri richiesti.
-			var classifica = n.Take(p.QuantiNumeri).ToList();
+			var classifica = ordinate.Take(p.QuantiNumeri).ToList();
 
 			// Quanti sono stati tenuti fuori perché a pari merito col peggiore: valore
 			// informativo, non decide chi compare in classifica.
 			int pariMeritoEsclusi = classifica.Count == 0 ? 0 :
-				n.Skip(classifica.Count).Count(s => s.Sortite.Count == classifica[classifica.Count - 1].Sortite.Count);
+				ordinate.Skip(classifica.Count).Count(s => s.Sortite.Count == classifica[classifica.Count - 1].Sortite.Count);
 
 			// Forecasts are computed on the full event list, so later events still use every
 			// earlier one. Example: 12 events with UltimiCasi 5 keep events and forecasts at

@@ -65,12 +65,12 @@ public sealed class ArchivioLotto
         if (anno < 1 || anno > 9999 || mese < 1 || mese > 12 || indice < 1) return null;
         var cercata = new DateTime(anno, mese, 1);
         // Gli indici mensili sono contigui: si parte dalla prima estrazione del mese.
-        int area = PrimaPosizioneDa(cercata) + indice - 1;
+        int posizione = PrimaPosizioneDa(cercata) + indice - 1;
         // The slot found may belong to a later month when this month has fewer draws: with two
         // draws of a month at positions 0 and 1 and the next month's first at 2, index 3 lands on
         // position 2, and the month check below returns null.
-        if (area >= _lista.Count) return null;
-        var x = _lista[area];
+        if (posizione >= _lista.Count) return null;
+        var x = _lista[posizione];
         return x.Data.Year == anno && x.Data.Month == mese ? x : null;
     }
 

@@ -102,11 +102,11 @@ namespace SuperSpia.UI
             _scroll.ValueChanged += (_, __) =>
             {
                 if (_aggiornando) return;
-                int scorre = _servizio.Archivio.Count;
-                if (scorre == 0) return;
+                int conteggio = _servizio.Archivio.Count;
+                if (conteggio == 0) return;
                 // Clamped because Maximum is widened by LargeChange. Mostra is called directly
                 // rather than Aggiorna, since the scrollbar already holds this value.
-                _posizione = Math.Min(_scroll.Value, scorre - 1);
+                _posizione = Math.Min(_scroll.Value, conteggio - 1);
                 Mostra();
             };
 
@@ -238,8 +238,8 @@ namespace SuperSpia.UI
             foreach (Ruota ruota in RuotaInfo.Tutte)
             {
                 int[] numeri = e.GetNumeri(ruota);
-                // Takes the first five entries of the wheel's array; F turns a 0 into "-".
-                _grid.Rows.Add(RuotaInfo.Nome(ruota), F(numeri[0]), F(numeri[1]), F(numeri[2]), F(numeri[3]), F(numeri[4]));
+                // Takes the first five entries of the wheel's array; TestoNumero turns a 0 into "-".
+                _grid.Rows.Add(RuotaInfo.Nome(ruota), TestoNumero(numeri[0]), TestoNumero(numeri[1]), TestoNumero(numeri[2]), TestoNumero(numeri[3]), TestoNumero(numeri[4]));
             }
             _grid.ClearSelection();
         }
@@ -247,7 +247,7 @@ namespace SuperSpia.UI
         /// <summary>
         /// 0 becomes "-", and other numbers get two digits, so 7 shows as "07".
         /// </summary>
-        private static string F(int numero) => numero == 0 ? "-" : numero.ToString("00");
+        private static string TestoNumero(int numero) => numero == 0 ? "-" : numero.ToString("00");
 
         private static readonly CultureInfo Italiano = CultureInfo.GetCultureInfo("it-IT");
 

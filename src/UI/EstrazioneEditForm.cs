@@ -37,10 +37,10 @@ namespace SuperSpia.UI {
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(440, 450);
             var topPanel = new Panel { Dock = DockStyle.Top, Height = 44 };
-            var L = new Label { Text = "Data:", AutoSize = true, Left = 12, Top = 14 };
+            var etichettaData = new Label { Text = "Data:", AutoSize = true, Left = 12, Top = 14 };
             _data.Left = 60; _data.Top = 10;
             _data.Value = iniziale.Data;
-            topPanel.Controls.Add(L); topPanel.Controls.Add(_data);
+            topPanel.Controls.Add(etichettaData); topPanel.Controls.Add(_data);
             _grid.Dock = DockStyle.Fill; _grid.AllowUserToAddRows = false; _grid.AllowUserToDeleteRows = false;
             _grid.AllowUserToResizeRows = false; _grid.RowHeadersVisible = false; _grid.MultiSelect = false;
             _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
@@ -70,10 +70,10 @@ namespace SuperSpia.UI {
             // only Conferma sets DialogResult.
             ok.Click += delegate { Conferma(); };
             var annulla = new Button { Text = "Annulla", Size = new Size(90, 28), DialogResult = DialogResult.Cancel };
-            var bot = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 8, 4) };
-            bot.Controls.Add(annulla); bot.Controls.Add(ok);
+            var piede = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 8, 4) };
+            piede.Controls.Add(annulla); piede.Controls.Add(ok);
             AcceptButton = ok; CancelButton = annulla;
-            Controls.Add(_grid); Controls.Add(nota); Controls.Add(bot); Controls.Add(topPanel);
+            Controls.Add(_grid); Controls.Add(nota); Controls.Add(piede); Controls.Add(topPanel);
         }
         /// <summary>
         /// A zero is shown as an empty cell, and TryCostruisci reads an empty cell back as no

@@ -203,7 +203,7 @@ namespace SuperSpia.UI
 
             // La spia non si indica dall'utente: il programma la cerca tra tutte le spie e
             // tutte le ruote (e la relativa previsione) analizzando l'intervallo scelto.
-            var navigazione = CreaParametri();
+            var parametri = CreaParametri();
             // Summary strip under the parameter panel: it holds the starting hint, the progress
             // text during a calculation and the description of the selected combination.
             _lblRiepilogo.Dock = DockStyle.Top;
@@ -244,14 +244,14 @@ namespace SuperSpia.UI
             _lblPrevisioni.Padding = new Padding(6, 6, 6, 0);
             _lblPrevisioni.Text = "Selezionare una combinazione della classifica per vederne le previsioni, "
                 + "verificate colpo per colpo e giocate con le puntate indicate.";
-            var fascaPrevisioni = new Panel { Dock = DockStyle.Right, Width = 150,
+            var fasciaPrevisioni = new Panel { Dock = DockStyle.Right, Width = 150,
                 Padding = new Padding(8, 12, 8, 12) };
-            fascaPrevisioni.Controls.Add(_btnEsportaPdf);
+            fasciaPrevisioni.Controls.Add(_btnEsportaPdf);
             var barraPrevisioni = new Panel { Dock = DockStyle.Top, Height = 84 };
             // The label is added before its right strip. Docking lays out the control added later
             // first, so the strip claims the right edge and the Fill label takes what remains.
             barraPrevisioni.Controls.Add(_lblPrevisioni);
-            barraPrevisioni.Controls.Add(fascaPrevisioni);
+            barraPrevisioni.Controls.Add(fasciaPrevisioni);
             // The handler awaits the export, so the window keeps responding while the PDF is being
             // written.
             _btnEsportaPdf.Click += async (_, _) => await EsportaPdfAsync();
@@ -303,21 +303,21 @@ namespace SuperSpia.UI
                 FixedPanel = FixedPanel.Panel1   // la finestra si allarga o restringe tutta dalla parte delle previsioni
             };
             split.Panel1.Controls.Add(_gridClassifica);
-            var fascaClassifica = new Panel { Dock = DockStyle.Right, Width = 136, Padding = new Padding(4, 12, 8, 12) };
-            fascaClassifica.Controls.Add(_btnEsportaClassifica);
-            var barraClassifcica = new Panel { Dock = DockStyle.Top, Height = 84 };
-            barraClassifcica.Controls.Add(_lblClassifica);
-            barraClassifcica.Controls.Add(fascaClassifica);
-            split.Panel1.Controls.Add(barraClassifcica);
+            var fasciaClassifica = new Panel { Dock = DockStyle.Right, Width = 136, Padding = new Padding(4, 12, 8, 12) };
+            fasciaClassifica.Controls.Add(_btnEsportaClassifica);
+            var barraClassifica = new Panel { Dock = DockStyle.Top, Height = 84 };
+            barraClassifica.Controls.Add(_lblClassifica);
+            barraClassifica.Controls.Add(fasciaClassifica);
+            split.Panel1.Controls.Add(barraClassifica);
             _btnEsportaClassifica.Click += async (_, _) => await EsportaClassificaPdfAsync();
             split.Panel2.Controls.Add(_gridPrevisioni);
             split.Panel2.Controls.Add(barraPrevisioni);
 
-            // Docking starts from the last added control: navigazione takes the top edge, the
+            // Docking starts from the last added control: parametri takes the top edge, the
             // summary label sits below it, and the split container, added first, fills the rest.
             Controls.Add(split);
             Controls.Add(_lblRiepilogo);
-            Controls.Add(navigazione);
+            Controls.Add(parametri);
             // Enter presses the calculate button, which also cancels a running calculation because
             // the same button toggles.
             AcceptButton = _btnCalcola;
@@ -1093,7 +1093,7 @@ namespace SuperSpia.UI
             /// Gioco e contatori della riga. La previsione in corso non fa statistica e il suo
             /// gioco conta solo se è già vincente.
             /// </summary>
-            public static RigaClassifica Da(int spia, Ruota ruotaSpia, Ruota ruotaGioco, RisultatoSpia r, IReadOnlyList<Model.Estrazione> archivio, Puntate puntate)
+            public static RigaClassifica Da(int spia, Ruota ruotaSpia, Ruota ruotaGioco, RisultatoSpia r, IReadOnlyList<Estrazione> estrazioni, Puntate puntate)
             {
                 // Builds a row from one analysis result. Invalid predictions are skipped,
                 // concluded ones feed the counters, and each prediction is simulated with the
@@ -1116,7 +1116,7 @@ namespace SuperSpia.UI
                             riga.ConTerno++;
                     }
 
-                    var esito = SimulazioneGioco.Simula(archivio, p, puntate);
+                    var esito = SimulazioneGioco.Simula(estrazioni, p, puntate);
                     if (esito != null && (esito.Vinto || !p.InCorso))
                     {
                         riga.Speso += esito.Spesa;
@@ -1481,21 +1481,21 @@ namespace SuperSpia.UI
             int conAmbo = validi.Count(p => p.Ambi > 0);
             int conTerno = validi.Count(p => p.Terni > 0);
             string Pct(int x) => n == 0 ? "-" : (100d * x / n).ToString("0.0", Italiano) + " %";
-            string su = $"Previsioni concluse: {n:N0}.  Con almeno un'ambata: {conAmbata:N0} ({Pct(conAmbata)})" +
+            string testo = $"Previsioni concluse: {n:N0}.  Con almeno un'ambata: {conAmbata:N0} ({Pct(conAmbata)})" +
                         $"  –  con ambo: {conAmbo:N0} ({Pct(conAmbo)})  –  con terno: {conTerno:N0} ({Pct(conTerno)}).\r\n" +
                         $"Totale sortiti entro {colpi} colpi: {validi.Sum(p => p.Ambate):N0} ambate, " +
                         $"{validi.Sum(p => p.Ambi):N0} ambi, {validi.Sum(p => p.Terni):N0} terni.";
             decimal saldo = vinto - speso;
             // Rendimento is omitted when nothing was spent, which avoids dividing by zero.
             string rend = speso == 0 ? "" : ", rendimento " + (vinto / speso * 100).ToString("0", Italiano) + " %";
-            su += $"\r\nSimulazione di gioco ({giocate:N0} giocate concluse): speso {Euro(speso)}, " +
+            testo += $"\r\nSimulazione di gioco ({giocate:N0} giocate concluse): speso {Euro(speso)}, " +
                   $"vinto {Euro(vinto)} netti, saldo {(saldo >= 0 ? "+" : "-")}{Euro(Math.Abs(saldo))}{rend}.";
             var ultima = r.Previsioni.LastOrDefault();
             if (ultima is { Valida: true, InCorso: true })
-                su += "\r\nPrevisione in gioco: " + ultima.NumeriTesto + " su " + RuoteTesto(ultima.RuoteGioco) +
+                testo += "\r\nPrevisione in gioco: " + ultima.NumeriTesto + " su " + RuoteTesto(ultima.RuoteGioco) +
                       $" (spia del {ultima.Evento.Estrazione.Data:dd/MM/yyyy}, trascorsi {ultima.Evento.ColpiEsaminati} " +
                       $"colpi su {colpi}).";
-            _lblPrevisioni.Text = su;
+            _lblPrevisioni.Text = testo;
             // Export stays disabled while a calculation runs, shown by _annulla being non-null,
             // even when the list has rows.
             _btnEsportaPdf.Enabled = _annulla == null && _gridPrevisioni.Rows.Count > 0;

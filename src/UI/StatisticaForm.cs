@@ -567,16 +567,16 @@ namespace SuperSpia.UI
         /// </summary>
         private void AggiornaIntervallo()
         {
-            IReadOnlyList<Estrazione> archivio = _servizio.Archivio.Estrazioni;
+            IReadOnlyList<Estrazione> estrazioni = _servizio.Archivio.Estrazioni;
             DateTime dal = _dtpDal.Value.Date;
             DateTime al = _dtpAl.Value.Date;
 
-            Estrazione primaDaAnalizzare = archivio.FirstOrDefault(x => x.Data >= dal);
-            Estrazione ultimaDaAnalizzare = archivio.LastOrDefault(x => x.Data <= al);
+            Estrazione primaDaAnalizzare = estrazioni.FirstOrDefault(x => x.Data >= dal);
+            Estrazione ultimaDaAnalizzare = estrazioni.LastOrDefault(x => x.Data <= al);
 
             // If both dates fall in a gap between two draws, the first match comes after the last
             // one, so its IndiceAssoluto is larger and the range is reported as empty.
-            if (archivio.Count == 0)
+            if (estrazioni.Count == 0)
                 _lblIntervallo.Text = "Archivio vuoto.";
             else if (dal > al)
                 _lblIntervallo.Text = "La data iniziale è successiva a quella finale.";
@@ -718,10 +718,10 @@ namespace SuperSpia.UI
 
             // When the result has a spy exit still in play, a second line shows how many of the
             // Colpi draws have passed since it.
-            EventoSpia corso = risultato.EventoInCorso;
-            if (corso != null)
-                testo += $"\r\nUltima uscita della spia il {corso.Estrazione.Data:dd/MM/yyyy} ({corso.SpieUsciteTesto}): " +
-                         $"trascorsi {corso.ColpiEsaminati} colpi su {p.Colpi}, ancora in gioco.";
+            EventoSpia eventoInCorso = risultato.EventoInCorso;
+            if (eventoInCorso != null)
+                testo += $"\r\nUltima uscita della spia il {eventoInCorso.Estrazione.Data:dd/MM/yyyy} ({eventoInCorso.SpieUsciteTesto}): " +
+                         $"trascorsi {eventoInCorso.ColpiEsaminati} colpi su {p.Colpi}, ancora in gioco.";
 
             _lblRiepilogo.Text = testo;
             MostraPrevisioni(risultato);
@@ -743,7 +743,7 @@ namespace SuperSpia.UI
                 Ambo = _nudPuntataAmbo.Value,
                 Terno = _nudPuntataTerno.Value
             };
-            IReadOnlyList<Estrazione> archivio = _servizio.Archivio.Estrazioni;
+            IReadOnlyList<Estrazione> estrazioni = _servizio.Archivio.Estrazioni;
             decimal totaleSpeso = 0, totaleVincite = 0;
             int conclusi = 0;
 
@@ -767,7 +767,7 @@ namespace SuperSpia.UI
                 // A null simulation leaves the spend and win cells empty and is not counted. A
                 // game still in play enters the totals only once it has won; one neither won nor
                 // finished is left out of them.
-                var gioco = SimulazioneGioco.Simula(archivio, prev, puntate);
+                var gioco = SimulazioneGioco.Simula(estrazioni, prev, puntate);
                 bool conteggiata = gioco != null && (gioco.Vinto || !prev.InCorso);
                 if (conteggiata)
                 {
@@ -832,10 +832,10 @@ namespace SuperSpia.UI
             int conTerno = concluse.Count(p => p.Terni > 0);
             // Percentages have one decimal in Italian format, so 7 of 20 gives "35,0 %"; with no
             // finished forecasts they show "-".
-            string perc(int x) => n == 0 ? "-" : (100.0 * x / n).ToString("0.0", Italiano) + " %";
+            string Pct(int x) => n == 0 ? "-" : (100.0 * x / n).ToString("0.0", Italiano) + " %";
             string riepilogo =
-                $"Previsioni concluse: {n:N0}.  Con almeno un'ambata: {conAmbata:N0} ({perc(conAmbata)})" +
-                $"  –  con ambo: {conAmbo:N0} ({perc(conAmbo)})  –  con terno: {conTerno:N0} ({perc(conTerno)}).\r\n" +
+                $"Previsioni concluse: {n:N0}.  Con almeno un'ambata: {conAmbata:N0} ({Pct(conAmbata)})" +
+                $"  –  con ambo: {conAmbo:N0} ({Pct(conAmbo)})  –  con terno: {conTerno:N0} ({Pct(conTerno)}).\r\n" +
                 $"Totale sortiti entro {colpi} colpi: {concluse.Sum(p => p.Ambate):N0} ambate, " +
                 $"{concluse.Sum(p => p.Ambi):N0} ambi, {concluse.Sum(p => p.Terni):N0} terni.";
             // The sign goes before the euro symbol and the amount is taken as positive, so a
@@ -892,9 +892,9 @@ namespace SuperSpia.UI
             // value was at the maximum it follows the new one: with two spies and a value of 2,
             // entering a third makes it 3, while a value of 1 stays 1.
             int spieInserite = Math.Max(1, _spie.Count(n => n.Value > 0m));
-            bool era = _nudSpieMinime.Value == _nudSpieMinime.Maximum;
+            bool eraAlMassimo = _nudSpieMinime.Value == _nudSpieMinime.Maximum;
             _nudSpieMinime.Maximum = spieInserite;
-            if (era)
+            if (eraAlMassimo)
                 _nudSpieMinime.Value = spieInserite;
         }
 
