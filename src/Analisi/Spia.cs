@@ -328,7 +328,7 @@ namespace SuperSpia.Analisi
 
 			// Sorts by most sortite, then by most events containing the number, then by lowest
 			// number.
-			var ordinate = statistiche.Where(s => s != null).Select(s => s)
+			var ordinate = statistiche.Where(s => s != null)
 				   .OrderByDescending(s => s.Sortite.Count).ThenByDescending(s => s.CasiPositivi).ThenBy(s => s.Numero)
 				   .ToList();
 
@@ -468,19 +468,18 @@ namespace SuperSpia.Analisi
           // Each match is an ambata. k matches on one wheel also give C(k,2) ambi and C(k,3)
           // terni. Example: 3 of 4 numbers give 3 ambate, 3 ambi and 1 terno.
           prev.Ambate += quanti;
-          Esito esito;
           // First hits keep the earliest colpo, and within that colpo the first wheel in
           // RuoteGioco order.
-          if (prev.PrimaAmbata == null) prev.PrimaAmbata = esito = new Esito(colpo, e.Data, r);
+          if (prev.PrimaAmbata == null) prev.PrimaAmbata = new Esito(colpo, e.Data, r);
           if (quanti >= 2)
           {
             prev.Ambi += Combinazioni(quanti, 2);
-            if (prev.PrimoAmbo == null) prev.PrimoAmbo = esito = new Esito(colpo, e.Data, r);
+            if (prev.PrimoAmbo == null) prev.PrimoAmbo = new Esito(colpo, e.Data, r);
           }
           if (quanti >= 3)
           {
             prev.Terni += Combinazioni(quanti, 3);
-            if (prev.PrimoTerno == null) prev.PrimoTerno = esito = new Esito(colpo, e.Data, r);
+            if (prev.PrimoTerno == null) prev.PrimoTerno = new Esito(colpo, e.Data, r);
           }
         }
       }

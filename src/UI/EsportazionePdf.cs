@@ -31,7 +31,7 @@ namespace SuperSpia.UI
             get
             {
                 // Printer names are compared ignoring case.
-                return System.Drawing.Printing.PrinterSettings.InstalledPrinters
+                return PrinterSettings.InstalledPrinters
                     .Cast<string>()
                     .Any(p => string.Equals(p, StampantePdf, StringComparison.OrdinalIgnoreCase));
             }
@@ -80,7 +80,7 @@ namespace SuperSpia.UI
             })
             {
                 doc.DocumentName = titolo;
-                doc.PrinterSettings.PrinterName = EsportazionePdf.StampantePdf;
+                doc.PrinterSettings.PrinterName = StampantePdf;
                 doc.PrinterSettings.PrintToFile = true;
                 doc.PrinterSettings.PrintFileName = percorso;
                 // StandardPrintController prints without the progress dialog that a PrintDocument

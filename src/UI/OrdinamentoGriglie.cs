@@ -30,8 +30,8 @@ namespace SuperSpia.UI
         /// Captures the digits that start a text after optional spaces; for example, "7 volte"
         /// yields 7.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex NumeroIniziale =
-            new System.Text.RegularExpressions.Regex(@"^\s*(\d+)", RegexOptions.Compiled);
+        private static readonly Regex NumeroIniziale =
+            new Regex(@"^\s*(\d+)", RegexOptions.Compiled);
 
         /// <summary>
         /// Colonne che al primo clic ordinano crescenti anche se numeriche.

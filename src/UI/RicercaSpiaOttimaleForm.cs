@@ -114,14 +114,14 @@ public sealed class RicercaSpiaOttimaleForm : Form
     /// Result currently shown in the forecast grid; kept so a stake change can redraw the grid and
     /// simulation without running the analysis again, and cleared when the ranking is empty.
     /// </summary>
-    private SuperSpia.Analisi.RisultatoSpia? _ultimoRisultato;
+    private RisultatoSpia? _ultimoRisultato;
     private readonly ImpostazioniModulo _impostazioni = new("RicercaSpiaOttimale");
 
     /// <summary>
     /// Parametri per ciascun candidato spia, salvati dopo il calcolo della classifica: permettono di
     /// ricalcolare il dettaglio di una spia selezionata senza dover premere di nuovo «Calcola classifica».
     /// </summary>
-    private Func<int, int, SuperSpia.Analisi.ParametriSpia>? _parametriClassifica;
+    private Func<int, int, ParametriSpia>? _parametriClassifica;
     /// <summary>
     /// Snapshot of the last completed ranking: the unfiltered rows plus the family settings it was
     /// computed with, so the label always describes the ranking on screen even if the checkbox or

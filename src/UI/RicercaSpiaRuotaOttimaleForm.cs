@@ -59,7 +59,7 @@ namespace SuperSpia.UI
 
         // Classifica dell'ultimo calcolo: i filtri di presentazione (campione minimo) e il cambio
         // di scala delle puntate si riapplicano dalla memoria, senza ricalcolare ogni combinazione.
-        private Analisi.RisultatoSpia? _ultimoRisultato;
+        private RisultatoSpia? _ultimoRisultato;
         /// <summary>
         /// Snapshot of the options used by the last successful calculation. MostraClassifica builds
         /// its heading from these and not from the current check boxes, so the heading keeps
@@ -233,7 +233,7 @@ namespace SuperSpia.UI
             _gridPrevisioni.Columns["previsione"].FillWeight = 150;
             _gridPrevisioni.Columns["spieUscite"].FillWeight = 150;
             _gridPrevisioni.Columns["previsione"].DefaultCellStyle.Font =
-                new Font(Font.FontFamily, 9F, System.Drawing.FontStyle.Bold);
+                new Font(Font.FontFamily, 9F, FontStyle.Bold);
             foreach (string nome in new[] { "colpi", "ambate", "ambi", "terni" })
                 _gridPrevisioni.Columns[nome].FillWeight = 55;
             foreach (string nome in new[] { "primaAmbata", "primoAmbo", "primoTerno" })
@@ -274,9 +274,9 @@ namespace SuperSpia.UI
             _gridClassifica.Columns.Add("saldo", "Saldo");
             _gridClassifica.Columns.Add("rendimento", "Rendim.");
             _gridClassifica.Columns.Add("inGioco", "In gioco");
-            _gridClassifica.Columns["spia"].DefaultCellStyle.Font = new Font(Font.FontFamily, 9F, System.Drawing.FontStyle.Bold);
+            _gridClassifica.Columns["spia"].DefaultCellStyle.Font = new Font(Font.FontFamily, 9F, FontStyle.Bold);
             _gridClassifica.Columns["rendimento"].DefaultCellStyle.Font =
-                new Font(Font.FontFamily, 8F, System.Drawing.FontStyle.Bold);
+                new Font(Font.FontFamily, 8F, FontStyle.Bold);
             foreach (string nome in new[] { "pos", "spia", "concluse" })
                 _gridClassifica.Columns[nome].FillWeight = 50;
             foreach (string nome in new[] { "ruotaSpia", "ruotaGioco" })
@@ -293,7 +293,7 @@ namespace SuperSpia.UI
             _lblClassifica.Dock = DockStyle.Fill;
             _lblClassifica.Height = 74;
             _lblClassifica.Padding = new Padding(6, 6, 6, 0);
-            _lblClassifica.Font = new Font(Font, System.Drawing.FontStyle.Bold);
+            _lblClassifica.Font = new Font(Font, FontStyle.Bold);
             _lblClassifica.Text = "Classifica delle combinazioni spia-ruota\r\n"
                 + "(rendimento = vinto netto ÷ speso nella simulazione di gioco)";
             var split = new SplitContainer
@@ -455,7 +455,7 @@ namespace SuperSpia.UI
             Posiziona(gruppoMetodo,
                 new Label { Text = "Ruota spia e ruota di gioco sono la stessa: se la spia esce su Bari, la previsione si gioca "
                         + "su Bari. Per giocare su una ruota diversa da quella della spia attivare l'opzione qui sotto.",
-                    AutoSize = false, Size = new Size(490, 36), Font = new Font(Font, System.Drawing.FontStyle.Bold) },
+                    AutoSize = false, Size = new Size(490, 36), Font = new Font(Font, FontStyle.Bold) },
                 12, 60);
             Etichetta(gruppoMetodo, "Mese spia", 12, 107);
             _cmbMese.Items.Add("Tutti");
