@@ -273,7 +273,7 @@ namespace SuperSpia.Analisi
 			// indexes 2 and 4.
 			if (p.PosizioniSpia != null)
 			{
-				consentite = new bool[5];
+				consentite = new bool[RuotaInfo.NumeriPerRuota];
 				foreach (int x in p.PosizioniSpia) consentite[x - 1] = true;
 			}
 			for (int pos = inizio; pos <= fine; pos++)
@@ -434,7 +434,7 @@ namespace SuperSpia.Analisi
       for (; n < k; n++)
       {
         int m = 0;
-        for (int x = 1; x <= 90; x++)
+        for (int x = 1; x <= RuotaInfo.NumeroMassimo; x++)
         {
           if (sortite[x] == 0 || Array.IndexOf(res, x, 0, n) >= 0) continue;
           if (m == 0 || sortite[x] > sortite[m] || (sortite[x] == sortite[m] && casi[x] > casi[m])) m = x;
@@ -569,7 +569,7 @@ namespace SuperSpia.Analisi
         throw new ArgumentException($"Indicare da 1 a {MassimoSpie} numeri spia.");
       if (p.SpieMinime < 0 || p.SpieMinime > p.Spie.Count)
         throw new ArgumentException("Il numero di spie che devono uscire non può superare le spie indicate.");
-      if (p.Spie.Any(n => n < 1 || n > 90))
+      if (p.Spie.Any(n => n < 1 || n > RuotaInfo.NumeroMassimo))
         throw new ArgumentException("I numeri spia vanno da 1 a 90.");
       if (p.Spie.Distinct().Count() != p.Spie.Count)
         throw new ArgumentException("I numeri spia devono essere diversi tra loro.");
@@ -577,7 +577,7 @@ namespace SuperSpia.Analisi
         throw new ArgumentException("Il numero di colpi deve essere almeno 1.");
       if (p.Dal.Date > p.Al.Date)
         throw new ArgumentException("La data iniziale è successiva a quella finale.");
-      if (p.NumeriPrevisione < 1 || p.NumeriPrevisione > 4)
+      if (p.NumeriPrevisione < MinimoNumeriPrevisione || p.NumeriPrevisione > MassimoNumeriPrevisione)
         throw new ArgumentException("La previsione deve essere da 1 a 4 numeri.");
       if (p.UltimiCasi < 0)
         throw new ArgumentException("Il numero di ultimi casi non può essere negativo.");
@@ -588,7 +588,7 @@ namespace SuperSpia.Analisi
           (p.EstrazioneDelMese < 0 || p.EstrazioneDelMese > MassimaEstrazioneDelMese))
         throw new ArgumentException("Estrazione del mese non valida.");
       // A null list allows every position; an empty one is rejected.
-      if (p.PosizioniSpia != null && (p.PosizioniSpia.Count == 0 || p.PosizioniSpia.Any(x => x < 1 || x > 5)))
+      if (p.PosizioniSpia != null && (p.PosizioniSpia.Count == 0 || p.PosizioniSpia.Any(x => x < 1 || x > RuotaInfo.NumeriPerRuota)))
         throw new ArgumentException("Indicare almeno una posizione consentita per la spia, da 1 a 5.");
       if (p.QuantiNumeri < 1)
         throw new ArgumentException("La classifica deve contenere almeno un numero.");
@@ -606,7 +606,7 @@ namespace SuperSpia.Analisi
         Tipo = tipo;
         Nome = nome;
         NomeBreve = nomeBreve ?? nome;
-        Numeri = numeri.Where(n => n >= 1 && n <= 90).Distinct().OrderBy(n => n).ToArray();
+        Numeri = numeri.Where(n => n >= 1 && n <= RuotaInfo.NumeroMassimo).Distinct().OrderBy(n => n).ToArray();
       }
 
       public string Tipo { get; }

@@ -92,7 +92,7 @@ namespace SuperSpia.UI
             _grid.Columns[0].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
             // Five number columns headed 1° to 5°, one for each number of a wheel, after the
             // wheel-name column.
-            for (int n = 1; n <= 5; n++) _grid.Columns.Add("n" + n, n + "°");
+            for (int n = 1; n <= RuotaInfo.NumeriPerRuota; n++) _grid.Columns.Add("n" + n, n + "°");
             // Wheel up (positive Delta) moves one draw back, wheel down one draw forward.
             _grid.MouseWheel += (_, e) => Naviga(e.Delta > 0 ? -1 : 1);
 

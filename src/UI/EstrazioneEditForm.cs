@@ -51,7 +51,7 @@ namespace SuperSpia.UI {
                                                               DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleLeft } });
             // Columns 1 to 5 hold the numbers, and MaxInputLength 2 caps typing at two characters,
             // so 90 fits but a three-digit number cannot be typed.
-            for (int k = 1; k <= 5; k++)
+            for (int k = 1; k <= RuotaInfo.NumeriPerRuota; k++)
                 _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = k + "°", MaxInputLength = 2 });
             // Rows are added in RuotaInfo.Tutte order, while TryCostruisci finds a wheel's row by
             // its numeric value, so these two orders have to agree.
@@ -110,16 +110,16 @@ namespace SuperSpia.UI {
             int estratte = 0;
             foreach (Ruota r in RuotaInfo.Tutte) {
                 var riga = _grid.Rows[(int)r];
-                var nums = new int[5];
+                var nums = new int[RuotaInfo.NumeriPerRuota];
                 int piene = 0;
-                for (int k = 0; k < 5; k++) {
+                for (int k = 0; k < RuotaInfo.NumeriPerRuota; k++) {
                     // Blank, null or "-" cells are skipped and leave 0 in nums.
                     string t = Convert.ToString(riga.Cells[k + 1].Value)?.Trim() ?? "";
                     if (t.Length == 0 || t == "-") continue;
                     int v;
                     // A typed 0 passes this check but, like a blank, is not counted in piene:
                     // 0,5,7,9,11 gives piene 4, and the row is rejected.
-                    if (!int.TryParse(t, out v) || v < 0 || v > 90) {
+                    if (!int.TryParse(t, out v) || v < 0 || v > RuotaInfo.NumeroMassimo) {
                         errore = RuotaInfo.Nome(r) + ": «" + t + "» non è un numero valido (da 1 a 90).";
                         return false;
                     }
@@ -128,7 +128,7 @@ namespace SuperSpia.UI {
                 }
                 if (piene == 0) continue;
                 // Any count from 1 to 4 means a partially filled row, which fails.
-                if (piene != 5) {
+                if (piene != RuotaInfo.NumeriPerRuota) {
                     errore = RuotaInfo.Nome(r) + ": servono tutti e cinque i numeri, oppure nessuno.";
                     return false;
                 }

@@ -7,6 +7,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using SuperSpia.Model;
 
 namespace SuperSpia.UI
 {
@@ -15,7 +16,7 @@ namespace SuperSpia.UI
     /// </summary>
     public sealed class PosizioniSpiaControl : Panel
     {
-        private readonly CheckBox[] _caselle = new CheckBox[5];
+        private readonly CheckBox[] _caselle = new CheckBox[RuotaInfo.NumeriPerRuota];
 
         /// <summary>
         /// passo is the horizontal step between boxes, and the panel width is five steps; at the

@@ -1146,7 +1146,7 @@ public sealed class RicercaSpiaOttimaleForm : Form
     /// Exactly eleven wheels print as "tutte le ruote"; any other selection lists the wheel codes
     /// separated by commas.
     /// </summary>
-    private static string RuoteTesto(IReadOnlyList<Ruota> ruote) => ruote.Count == 11
+    private static string RuoteTesto(IReadOnlyList<Ruota> ruote) => ruote.Count == RuotaInfo.NumeroRuote
         ? "tutte le ruote"
         : string.Join(", ", ruote.Select(RuotaInfo.Codice));
 

@@ -543,7 +543,7 @@ namespace SuperSpia.UI
         /// wheel coincide; it also sets the initial capacity of the combination list.
         /// </summary>
         private static int NumeroCombinazioni(bool ruoteDiverse, bool conFamiglie) =>
-            CandidatiSpia.Codici(conFamiglie).Count * 11 * (ruoteDiverse ? 11 : 1);
+            CandidatiSpia.Codici(conFamiglie).Count * RuotaInfo.NumeroRuote * (ruoteDiverse ? RuotaInfo.NumeroRuote : 1);
 
         /// <summary>Puntate scelte dall'utente per la simulazione di gioco.</summary>
         private Puntate PuntateAttuali() => new()
@@ -1338,7 +1338,7 @@ namespace SuperSpia.UI
         /// comma separated.
         /// </summary>
         private static string RuoteTesto(IReadOnlyList<Ruota> ruote) =>
-            ruote.Count == 11
+            ruote.Count == RuotaInfo.NumeroRuote
                 ? "tutte le ruote"
                 : string.Join(", ", ruote.Select(x => x.Codice()));
 

@@ -61,7 +61,7 @@ namespace SuperSpia.UI
         /// Filled in CreaParametri with five pickers ranging from 0 to 90; 0 marks an unused slot,
         /// and Calcola drops it.
         /// </summary>
-        private readonly NumericUpDown[] _spie = new NumericUpDown[5];
+        private readonly NumericUpDown[] _spie = new NumericUpDown[AnalisiSpia.MassimoSpie];
         private readonly ComboBox _cmbFamiglia = new ComboBox
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
@@ -387,7 +387,7 @@ namespace SuperSpia.UI
                 _spie[i] = new NumericUpDown
                 {
                     Minimum = 0,
-                    Maximum = 90,
+                    Maximum = RuotaInfo.NumeroMassimo,
                     Width = 44,
                     TextAlign = HorizontalAlignment.Center
                 };
@@ -625,9 +625,9 @@ namespace SuperSpia.UI
                             ? "I numeri spia devono essere diversi tra loro."
                             : spieMinime > spie.Count
                                 ? "Le spie che devono uscire sono più di quelle indicate."
-                                : !_rbStessaRuota.Checked && spieMinime > 5 * ruoteSpia.Count
+                                : !_rbStessaRuota.Checked && spieMinime > RuotaInfo.NumeriPerRuota * ruoteSpia.Count
                                     ? $"Su {ruoteSpia.Count} {(ruoteSpia.Count == 1 ? "ruota" : "ruote")} spia possono uscire al massimo " +
-                                      $"{5 * ruoteSpia.Count} numeri: ridurre «Ne escono almeno»."
+                                      $"{RuotaInfo.NumeriPerRuota * ruoteSpia.Count} numeri: ridurre «Ne escono almeno»."
                                     : _dtpDal.Value.Date > _dtpAl.Value.Date
                                         ? "La data iniziale è successiva a quella finale."
                                         : null;
@@ -883,7 +883,7 @@ namespace SuperSpia.UI
                 // A family's maximum is its size, capped at five on the same wheel. Value is not
                 // set here; NumericUpDown itself lowers Value when Maximum drops below it.
                 _nudSpieMinime.Maximum = _rbStessaRuota.Checked
-                    ? Math.Min(famiglia.Numeri.Count, 5)
+                    ? Math.Min(famiglia.Numeri.Count, RuotaInfo.NumeriPerRuota)
                     : famiglia.Numeri.Count;
                 return;
             }
@@ -1023,7 +1023,7 @@ namespace SuperSpia.UI
         /// </summary>
         private static string RuoteTesto(IReadOnlyList<Ruota> ruote)
         {
-            return ruote.Count == 11
+            return ruote.Count == RuotaInfo.NumeroRuote
                 ? "tutte le ruote"
                 : string.Join(", ", ruote.Select(x => RuotaInfo.Codice(x)));
         }
